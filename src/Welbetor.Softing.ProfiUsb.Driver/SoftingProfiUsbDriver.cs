@@ -133,6 +133,13 @@ namespace Welbetor.Softing.ProfiUsb.Driver
                 return responseToReturn;
             }
 
+            string errorCode;
+            string errorMessage;
+            if (!CheckDriver(out errorCode, out errorMessage))
+            {
+                return new Dpv1DriverConnectResponse(errorCode, errorMessage);
+            }
+
             if (connectRequest is Dpv1DriverConnectRequest)
             {
 
@@ -223,6 +230,7 @@ namespace Welbetor.Softing.ProfiUsb.Driver
                     mSoftingWrapper.Cleanup();
                     mSoftingWrapper.Dispose();
                     mSoftingWrapper = null;
+                    mHasConnection = false;
                 }
             }
             catch (SoftingWrapperAbortException ae)
@@ -316,7 +324,12 @@ namespace Welbetor.Softing.ProfiUsb.Driver
                     {   // reconnect and retry once if the error is 239
                         try
                         {
-                            ReconnectDriver();
+                            DriverConnectResponse reconnectResponse = ReconnectDriver();
+                            if (reconnectResponse.ErrorCode != string.Empty)
+                            {
+                                transactionResponse = new DriverTransactionResponse(null, transactionRequest.RequestId, reconnectResponse.ErrorCode, reconnectResponse.ErrorMessage);
+                                return transactionResponse;
+                            }
                             mSoftingWrapper.SendWriteRequest(Convert.ToByte(int.Parse(mDeviceAddress)), transactionRequest.Index, transactionRequest.Slot, sendDataBuf, bufLen);
                             transactionResponse = new DriverTransactionResponse(null, transactionRequest.RequestId, string.Empty, string.Empty);
                             return transactionResponse;
@@ -355,6 +368,7 @@ namespace Welbetor.Softing.ProfiUsb.Driver
                 mSoftingWrapper.Cleanup();
                 mSoftingWrapper.Dispose();
                 mSoftingWrapper = null;
+                mHasConnection = false;
             }
             if (mAbortRequestedEventHandler != null)
             {
@@ -510,7 +524,7 @@ namespace Welbetor.Softing.ProfiUsb.Driver
             {
                 try
                 {
-                    configData = GetDriverInfo();
+                    configData = GetDriverInfo() ?? GetDefaultDriverInfo();
                 }
                 catch
                 {
@@ -562,6 +576,7 @@ namespace Welbetor.Softing.ProfiUsb.Driver
                         mSoftingWrapper.Dispose();
                         GC.SuppressFinalize(mSoftingWrapper);
                         mSoftingWrapper = null;
+                        throw;
                     }
                     mHasConnection = true;
                 }

@@ -51,6 +51,7 @@ namespace Fdi.ReferenceHost.Driver.Wrappers
         private const int MAX_DATA_LEN = 240;
         private const byte NETWORK_ADDRESS_LEN = 6;
         private const int ERROR_NO_STATION = 2;
+        private const int ERROR_INVALID_PARAMETER = 3;
         private const int ERROR_INVALID_INDEX = 0xB0;
         private const int ERROR_WRITE_LENGTH = 0xB1;
         private const int ERROR_CONNECTION_ABORTED = 239;
@@ -116,6 +117,10 @@ namespace Fdi.ReferenceHost.Driver.Wrappers
 
         public void Setup()
         {
+            if (mStationAddress > HIGHEST_SLAVE_ADDRESS)
+            {
+                throw new SoftingWrapperException(ERROR_INVALID_PARAMETER, string.Format("Station address {0} is out of range", mStationAddress));
+            }
         }
 
         public void Cleanup()

@@ -64,9 +64,12 @@ namespace Welbetor.Softing.ProfiUsb.Driver.Tests
         }
 
         [Fact]
-        public void ConnectWithoutSettingsThrows()
+        public void ConnectWithoutProductSettingsTakesTheDefaultSettings()
         {
-            Assert.Throws<DriverException>(() => Connect("32"));
+            Dpv1DriverConnectResponse response = (Dpv1DriverConnectResponse)Connect("32");
+
+            Assert.Equal(string.Empty, response.ErrorCode);
+            Assert.Equal(240, response.MaxDataLen);
         }
     }
 }

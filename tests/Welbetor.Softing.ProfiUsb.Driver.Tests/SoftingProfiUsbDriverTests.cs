@@ -86,6 +86,7 @@ namespace Welbetor.Softing.ProfiUsb.Driver.Tests
             Assert.Equal("239", Read(driver).ErrorCode);
             Assert.Equal(new[] { "239" }, mAborts);
             Assert.Equal("0100", Read(driver).ErrorCode);
+            Assert.False(driver.HasConnection);
         }
 
         [Fact]
@@ -102,12 +103,23 @@ namespace Welbetor.Softing.ProfiUsb.Driver.Tests
         }
 
         [Fact]
+        public void ConnectWithAStationAddressTheBoardRefusesAnswersItsError()
+        {
+            SoftingProfiUsbDriver driver = new SoftingProfiUsbDriver();
+            driver.Init(new SoftingDriverInfo { StationAddress = 200 });
+
+            Assert.Equal("3", driver.Connect(new Dpv1DriverConnectRequest { DeviceAddress = "17" }).ErrorCode);
+            Assert.False(driver.HasConnection);
+        }
+
+        [Fact]
         public void DisconnectReleasesTheDevice()
         {
             SoftingProfiUsbDriver driver = ConnectedDriver("15");
 
             Assert.Equal(string.Empty, driver.Disconnect(new DriverDisconnectRequest()).ErrorCode);
             Assert.Equal("0100", Read(driver).ErrorCode);
+            Assert.False(driver.HasConnection);
         }
 
         private class OtherRequest : DriverTransactionRequest
