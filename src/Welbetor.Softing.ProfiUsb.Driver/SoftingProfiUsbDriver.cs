@@ -32,32 +32,7 @@ namespace Welbetor.Softing.ProfiUsb.Driver
         #endregion
 
         #region Events
-        private AbortRequestedEventHandler mAbortRequestedEventHandler;
-        public event AbortRequestedEventHandler AbortRequestedEvent
-        {
-            add
-            {
-                AbortRequestedEventHandler handler = mAbortRequestedEventHandler;
-                AbortRequestedEventHandler eventHandler;
-                do
-                {
-                    eventHandler = handler;
-                    AbortRequestedEventHandler handler2 = (AbortRequestedEventHandler)Delegate.Combine(eventHandler, value);
-                    handler = System.Threading.Interlocked.CompareExchange<AbortRequestedEventHandler>(ref mAbortRequestedEventHandler, handler2, eventHandler);
-                } while (handler != eventHandler);
-            }
-            remove
-            {
-                AbortRequestedEventHandler handler = mAbortRequestedEventHandler;
-                AbortRequestedEventHandler eventHandler;
-                do
-                {
-                    eventHandler = handler;
-                    AbortRequestedEventHandler handler2 = (AbortRequestedEventHandler)Delegate.Remove(eventHandler, value);
-                    handler = System.Threading.Interlocked.CompareExchange<AbortRequestedEventHandler>(ref mAbortRequestedEventHandler, handler2, eventHandler);
-                } while (handler != eventHandler);
-            }
-        }
+        public event AbortRequestedEventHandler AbortRequestedEvent;
         #endregion
 
         #region Class Members
@@ -370,9 +345,9 @@ namespace Welbetor.Softing.ProfiUsb.Driver
                 mSoftingWrapper = null;
                 mHasConnection = false;
             }
-            if (mAbortRequestedEventHandler != null)
+            if (AbortRequestedEvent != null)
             {
-                mAbortRequestedEventHandler(errorCode, errorMessage);
+                AbortRequestedEvent(errorCode, errorMessage);
             }
         }
         #endregion
