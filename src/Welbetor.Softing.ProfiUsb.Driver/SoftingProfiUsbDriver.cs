@@ -51,7 +51,7 @@ namespace Welbetor.Softing.ProfiUsb.Driver
         }
         #endregion
 
-        #region Functinos
+        #region Functions
         public void Init(DriverInfo driverInfo)
         {
             mDriverInfo = driverInfo;
@@ -76,7 +76,7 @@ namespace Welbetor.Softing.ProfiUsb.Driver
             // check the driver
             string dummyMessage;
             string dummyErrorCode;
-            if ((CheckDriver(out dummyMessage, out dummyErrorCode)) && (mSoftingWrapper != null)) {
+            if ((CheckDriver(out dummyErrorCode, out dummyMessage)) && (mSoftingWrapper != null)) {
                 mSoftingWrapper.Cleanup();
                 mSoftingWrapper.Dispose();
                 mSoftingWrapper = null;
@@ -249,7 +249,7 @@ namespace Welbetor.Softing.ProfiUsb.Driver
             else
             {
                 errorCode = "7";
-                errorMessage = string.Format("Not supported request type");
+                errorMessage = "Not supported request type";
                 transactionResponse = new DriverTransactionResponse(null, transactionRequest.RequestId, errorCode, errorMessage);
             }
 
@@ -362,8 +362,8 @@ namespace Welbetor.Softing.ProfiUsb.Driver
                 string configText = File.ReadAllText(configPath);
                 MemoryStream stream = new MemoryStream(Encoding.Default.GetBytes(configText));
 
-                List<Type> knownTo = new List<Type> { typeof(SoftingDriverInfo), typeof(DriverInfo) };
-                DataContractSerializer serializer = new DataContractSerializer(typeof(SoftingDriverInfo), knownTo);
+                List<Type> knownTypes = new List<Type> { typeof(SoftingDriverInfo), typeof(DriverInfo) };
+                DataContractSerializer serializer = new DataContractSerializer(typeof(SoftingDriverInfo), knownTypes);
                 try
                 {
                     ret = (SoftingDriverInfo)serializer.ReadObject(stream);
